@@ -19,8 +19,10 @@ namespace VS802_Update
     {
         public override bool Aanalyze()
         {
-            FileDeal.DeleteFolder(MainWindow.baseDirectory + "temp\\loader");
-            FileDeal.DeleteFolder(MainWindow.baseDirectory + "temp\\files");
+            System.IO.Directory.CreateDirectory(MainWindow.baseDirectory + "temp\\loader");
+            System.IO.Directory.CreateDirectory(MainWindow.baseDirectory + "temp\\files");
+            MainWindow.DeleteFolder(MainWindow.baseDirectory + "temp\\loader");
+            MainWindow.DeleteFolder(MainWindow.baseDirectory + "temp\\files");
             System.IO.File.Copy(import_file_name, MainWindow.baseDirectory + "temp\\files\\" + import_safefile_name);
             return true;
         }

@@ -1,6 +1,5 @@
 using Loya.Dameer;
 using Microsoft.Win32;
-using Protocol;
 using ResxEdit;
 using System;
 using System.Collections.Generic;
@@ -42,8 +41,6 @@ namespace VS802_Update
     /// </summary>
     public partial class MainWindow : Window
     {
-        public static string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-
         public static bool Debug_Enable = false;//调试标志
         public static bool select_device_ok = false;
         public static bool abort = false;
@@ -378,27 +375,6 @@ namespace VS802_Update
                 for (int i = 0; i < bytes.Length; i++)
                 {
                     strB.Append(bytes[i].ToString("X2"));
-                }
-                hexString = strB.ToString();
-            }
-            return hexString;
-        }
-
-        /// <summary>
-        /// Formats len bytes starting at offset; offset + len must not exceed the array length.
-        /// With offset 1 and length 5 it skips the type byte of a 6-byte device address and yields
-        /// the 10-digit device number.
-        /// </summary>
-        public static string ToHexString2(byte[] bytes, int offset, int len)
-        {
-            string hexString = string.Empty;
-            if (bytes != null)
-            {
-                StringBuilder strB = new StringBuilder();
-
-                for (int i = 0; i < len; i++)
-                {
-                    strB.Append(bytes[i + offset].ToString("X2"));
                 }
                 hexString = strB.ToString();
             }
@@ -1377,22 +1353,7 @@ namespace VS802_Update
                     List<Equipment> list = new EquipmenAgency().GetListByEquip_type(updatepara.Devleixing);
                     foreach (Equipment equip in list)
                     {
-                        DEVICE_INFO tdevice_info = new DEVICE_INFO();
-                        tdevice_info.dest_addr = new byte[6];
-                        // equip_type and equip_number are hex text. The address is the type byte
-                        // followed by the first five bytes of the number, so equip_number must
-                        // decode to at least 5 bytes (10 hex digits). Otherwise Array.Copy throws,
-                        // and the outer catch aborts the upgrade.
-                        byte[] equip_type = strToToHexByte(equip.equip_type);
-                        byte[] equip_number = strToToHexByte(equip.equip_number);
-                        tdevice_info.dest_addr[0] = equip_type[0];
-                        Array.Copy(equip_number, 0, tdevice_info.dest_addr, 1, 5);
-                        tdevice_info.dest_ip = equip.IP;
-                        tdevice_info.sec_code = equip.sec_code;
-                        tdevice_info.dev_model = equip.equip_xinghao;
-                        tdevice_info.protocol = equip.protocol;
-                        tdevice_info.software_version = equip.software_version;
-                        dev_info_list.Add(tdevice_info);
+                        dev_info_list.Add(Get_device_info(equip));
                     }
                 }
                 // This check applies to both paths. With broadcast on, an empty store gives an
@@ -1456,6 +1417,30 @@ namespace VS802_Update
                 Console.WriteLine("Update_Button_Click(null, null) 异常:" + ex.ToString());
                 PrintUpdateError();
             }
+        }
+
+        /// <summary>
+        /// A device to upgrade made from a stored device, for the broadcast list and for
+        /// Select_device.
+        /// </summary>
+        public static DEVICE_INFO Get_device_info(Equipment equip)
+        {
+            DEVICE_INFO tdevice_info = new DEVICE_INFO();
+            tdevice_info.dest_addr = new byte[6];
+            // equip_type and equip_number are hex text. The address is the type byte
+            // followed by the first five bytes of the number, so equip_number must
+            // decode to at least 5 bytes (10 hex digits). Otherwise Array.Copy throws,
+            // and the outer catch aborts the upgrade.
+            byte[] equip_type = strToToHexByte(equip.equip_type);
+            byte[] equip_number = strToToHexByte(equip.equip_number);
+            tdevice_info.dest_addr[0] = equip_type[0];
+            Array.Copy(equip_number, 0, tdevice_info.dest_addr, 1, 5);
+            tdevice_info.dest_ip = equip.IP;
+            tdevice_info.sec_code = equip.sec_code;
+            tdevice_info.dev_model = equip.equip_xinghao;
+            tdevice_info.protocol = equip.protocol;
+            tdevice_info.software_version = equip.software_version;
+            return tdevice_info;
         }
 
         /// <summary>
@@ -1722,56 +1707,6 @@ namespace VS802_Update
                 }
             }
         }
-        public struct T_FILE_CONFIG
-        {
-            public UInt32 file_length;
-            public UInt32 ld_addr;
-            public UInt32 start_page;
-            public UInt32 backup_page;
-            public String file_name;
-        }
-
-        /// <summary>
-        /// Deletes the contents of dir recursively. ReadOnly is cleared first because File.Delete
-        /// refuses read-only files. Empty subfolders are removed. A subfolder that had content is
-        /// emptied but kept, and dir itself is never removed.
-        /// </summary>
-        public static void DeleteFolder(string dir)
-        {
-
-            foreach (string d in Directory.GetFileSystemEntries(dir))
-            {
-                if (File.Exists(d))
-                {
-
-                    FileInfo fi = new FileInfo(d);
-                    if (fi.Attributes.ToString().IndexOf("ReadOnly") != -1)
-                        fi.Attributes = FileAttributes.Normal;
-
-
-                    File.Delete(d);
-
-
-                }
-                else
-                {
-                    DirectoryInfo d1 = new DirectoryInfo(d);
-                    if (d1.GetFiles().Length == 0 && d1.GetDirectories().Length == 0)
-                    {
-
-                        Directory.Delete(d);
-
-
-                    }
-                    else
-                    {
-
-                        DeleteFolder(d1.FullName);
-                    }
-                }
-            }
-        }
-
         /// <summary>
         /// Opens device selection for the chosen type. After the modal dialog closes, the static
         /// select_device_ok and dev_info_list are read as its outcome. Each device is shown as the

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Data;
 using Loya;
-using Reasee.Common;
 
 namespace VS802_Update
 {

@@ -124,7 +124,7 @@ namespace VS802_Update.Cls
 
             if (listObj.Count > 5000)//如果数据库里已经存了5000条以上的数据
             {
-                string del_sqlCmd = "delete from update_history where time<'" + listObj[5000].time + "'";
+                string del_sqlCmd = "delete from update_history where time<'" + listObj[4999].time + "'";
 
                 DBHelper db = new DBHelper();
                 db.operateMySql(del_sqlCmd);

@@ -1,5 +1,5 @@
 using System;
-using VS802_Update.Cls.Dev;
+using static VS802_Update.Cls.Dev;
 
 namespace VS802_Update.Models
 {
