@@ -54,6 +54,7 @@ namespace VS802_Update
 
         private int device_max = 1;
         private readonly object update_lock = new object();
+        private readonly object progress_lock = new object();
         private Dictionary<string, DeviceTask> device_task_by_ip = new Dictionary<string, DeviceTask>();
 
         public UpdateManage(string local_ip)
@@ -285,15 +286,21 @@ namespace VS802_Update
             report_progress(run);
         }
 
+        /// <summary>
+        /// Reports go out one at a time, so the last one out is the newest mean.
+        /// </summary>
         private void report_progress(UpdateRun run)
         {
-            int mean;
-            lock (update_lock)
+            lock (progress_lock)
             {
-                mean = (int)run.progress_by_device.Values.Average();
+                int mean;
+                lock (update_lock)
+                {
+                    mean = (int)run.progress_by_device.Values.Average();
+                }
+                if (run.progress != null)
+                    run.progress(mean);
             }
-            if (run.progress != null)
-                run.progress(mean);
         }
         #endregion
 
