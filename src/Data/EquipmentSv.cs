@@ -54,10 +54,9 @@ namespace Data
                 string equip_number = MainWindow.ToHexString2(dev_info.dest_addr, 1, 5);
                 if (rows.Any(row => row[1] == equip_type && row[2] == equip_number))
                     return;
-                int id = rows.Count == 0 ? 1 : rows.Max(row => int.Parse(row[0])) + 1;
-                rows.Add(new string[] { id.ToString(), equip_type, equip_number, dev_info.dev_model.Trim(),
+                TextTable.AddRow(rows, equip_type, equip_number, dev_info.dev_model.Trim(),
                     dev_info.hardware_version, dev_info.software_version, dev_info.mcu_version, dev_info.dest_ip,
-                    dev_info.mac, dev_info.comments, dev_info.sec_code, dev_info.protocol });
+                    dev_info.mac, dev_info.comments, dev_info.sec_code, dev_info.protocol);
                 TextTable.Write(FILE_NAME, rows);
             }
         }

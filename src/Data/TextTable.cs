@@ -19,6 +19,15 @@ namespace Data
             return File.ReadAllLines(path).Where(line => line.Length > 0).Select(line => line.Split('\t')).ToList();
         }
 
+        /// <summary>
+        /// Adds a row of the values with the next id in front.
+        /// </summary>
+        public static void AddRow(List<string[]> rows, params string[] values)
+        {
+            int id = rows.Count == 0 ? 1 : rows.Max(row => int.Parse(row[0])) + 1;
+            rows.Add(new string[] { id.ToString() }.Concat(values).ToArray());
+        }
+
         public static void Write(string name, IEnumerable<string[]> rows)
         {
             Directory.CreateDirectory(MainWindow.baseDirectory + "Data");

@@ -71,10 +71,8 @@ namespace Data
             lock (file_lock)
             {
                 List<string[]> rows = TextTable.Read(FILE_NAME);
-                int id = rows.Count == 0 ? 1 : rows.Max(row => int.Parse(row[0])) + 1;
-                rows.Add(new string[] { id.ToString(), dev_info.dest_addr[0].ToString("X2"),
-                    MainWindow.ToHexString2(dev_info.dest_addr, 1, 5), "", "",
-                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), dev_info.result ? "1" : "0" });
+                TextTable.AddRow(rows, dev_info.dest_addr[0].ToString("X2"), MainWindow.ToHexString2(dev_info.dest_addr, 1, 5),
+                    "", "", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), dev_info.result ? "1" : "0");
                 TextTable.Write(FILE_NAME, rows);
             }
         }
