@@ -47,7 +47,7 @@ namespace VS802_Update
         private static Random random = new Random();
 
         private bool searching = false;
-        private bool search_stop_flag = false;
+        private volatile bool search_stop_flag = false;
         private string search_sec_code;
         private List<DEVICE_BASE_INFO> search_list = new List<DEVICE_BASE_INFO>();
         private readonly object search_lock = new object();
