@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using MySql.Data.MySqlClient;
 using VS802_Update.Cls;
 using Xunit;
@@ -94,9 +95,35 @@ namespace VS802_Update.Tests
                 new[] { first.equip_type, first.equip_xinghao, first.hardware_version, first.software_version, first.MCU_version, first.IP, first.MAC, first.sec_code, first.protocol });
             Assert.Single(store.GetListByEquip_type("32"));
             Assert.Single(store.GetListByEquip_number("0102030406"));
+            store.Add(Device("C101020304A5", true));
+            Assert.Equal("01020304A5", store.GetListByEquip_type("C1").Single().equip_number);
+            Assert.Equal("C1", store.GetListByEquip_number("01020304A5").Single().equip_type);
 
             store.Del();
             Assert.Empty(store.GetListByEquip_type("61"));
+        }
+
+        [Fact]
+        public void Device_list_reads_while_another_thread_stores()
+        {
+            EquipmentBaseFactory store = Equipments("MySQL");
+            store.Del();
+            store.Add(Device("610102030405", true));
+            Thread writer = new Thread(delegate()
+            {
+                for (int i = 0; i < 300; i++)
+                    store.Add(Device("6201020304" + (i % 100).ToString("D2"), true));
+            });
+            writer.Start();
+            int failed = 0;
+            while (writer.IsAlive)
+            {
+                List<Equipment> list = store.GetListByEquip_type("61");
+                if (list == null || list.Count != 1)
+                    failed++;
+            }
+            writer.Join();
+            Assert.Equal(0, failed);
         }
 
         [Theory]
@@ -125,6 +152,10 @@ namespace VS802_Update.Tests
             Assert.Equal("61", store.GetListBy(null, "", from, to, 1).Single().equip_type);
             Assert.Equal(2, store.GetListBy(null, "", from, to, 2).Count);
             Assert.Single(store.GetListByEquip_type("32"));
+            store.Add(Device("C101020304A5", true));
+            Assert.Equal("01020304A5", store.GetListBy("C1", "", from, to, 2).Single().equip_number);
+            Assert.Single(store.GetListByEquip_type("C1"));
+            Assert.Single(store.GetListByEquip_number("01020304A5"));
         }
 
         [Theory]

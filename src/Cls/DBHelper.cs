@@ -13,28 +13,32 @@ namespace VS802_Update.Cls
                myConnection = new MySqlConnection("Database=vs802_database;Data Source=localhost;User Id=root;Password=your_password;Port=3307;CharSet=utf8;");
         }
      
-        public DataTable MySql(string Cmdsql)
+        public DataTable MySql(string Cmdsql, params MySqlParameter[] parameters)
         {
             DataTable mytable = new DataTable();
-            try
-            {                
+            lock (Msql_lock)
+            {
+                try
+                {
                     if (myConnection.State == ConnectionState.Closed)
                         myConnection.Open();
                     MySqlDataAdapter myda = new MySqlDataAdapter(Cmdsql, myConnection);
+                    myda.SelectCommand.Parameters.AddRange(parameters);
                     myda.Fill(mytable);
-            }
-            catch (System.Exception)
-            {
+                }
+                catch (System.Exception)
+                {
+                    myConnection.Close();
+                    return null;
+                }
                 myConnection.Close();
-                return null;
             }
-            myConnection.Close();
             return mytable;
             
         }
 
 
-        public void operateMySql(string query)
+        public bool operateMySql(string query)
         {
 
             MySqlCommand cmd;
@@ -53,10 +57,11 @@ namespace VS802_Update.Cls
                 catch (System.Exception)
                 {
                     myConnection.Close();
-                    return;
+                    return false;
                 }
                 myConnection.Close();
             }
+            return true;
         }
 
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 
@@ -7,7 +8,7 @@ namespace VS802_Update.Cls
     public class Dev
     {
         #region Public Static Properties
-        public static Dictionary<string, DEV_TYPE> DevDictionary = new Dictionary<string, DEV_TYPE>();
+        public static ConcurrentDictionary<string, DEV_TYPE> DevDictionary = new ConcurrentDictionary<string, DEV_TYPE>();
         #endregion
 
 
@@ -38,7 +39,7 @@ namespace VS802_Update.Cls
                             {
                                 // Only matched codes are cached. An unknown code is scanned again
                                 // on every call.
-                                DevDictionary.Add(request, (DEV_TYPE)s);
+                                DevDictionary.TryAdd(request, (DEV_TYPE)s);
                                 return DevDictionary[request];
                             }
                         }

@@ -15,18 +15,16 @@ namespace VS802_Update.Cls
 
         public override List<Equipment> GetListByEquip_type(string equip_type)
         {
-            string sqlCmd = "select * from equipment where equip_type={0} ";
+            string sqlCmd = "select * from equipment where equip_type=@equip_type ";
 
-            sqlCmd = string.Format(sqlCmd, equip_type);
-            return this.GetListMethod(sqlCmd);
+            return this.GetListMethod(sqlCmd, new MySqlParameter("@equip_type", equip_type));
         }
 
         public override List<Equipment> GetListByEquip_number(string equip_number)
         {
-            string sqlCmd = "select * from equipment where equip_number={0} ";
+            string sqlCmd = "select * from equipment where equip_number=@equip_number ";
 
-            sqlCmd = string.Format(sqlCmd, equip_number);
-            return this.GetListMethod(sqlCmd);
+            return this.GetListMethod(sqlCmd, new MySqlParameter("@equip_number", equip_number));
         }
 
         public override bool Del()
@@ -34,8 +32,7 @@ namespace VS802_Update.Cls
             string sqlCmd = "delete from equipment";
 
             DBHelper db = new DBHelper();
-            db.operateMySql(sqlCmd);
-            return true;
+            return db.operateMySql(sqlCmd);
         }
 
         public override void Add(DEVICE_BASE_INFO dev_info)
@@ -63,10 +60,10 @@ namespace VS802_Update.Cls
             return MySqlHelper.EscapeString(Convert.ToString(value) ?? "");
         }
 
-        private List<Equipment> GetListMethod(string sqlCmd)
+        private List<Equipment> GetListMethod(string sqlCmd, params MySqlParameter[] parameters)
         {
             DBHelper db = new DBHelper();
-            System.Data.DataTable dt = db.MySql(sqlCmd);
+            System.Data.DataTable dt = db.MySql(sqlCmd, parameters);
             if (dt != null)
             {
                 List<Equipment> listObj = new List<Equipment>();

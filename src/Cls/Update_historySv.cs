@@ -7,10 +7,10 @@ namespace VS802_Update.Cls
 {
     public class Update_historySv : Update_historytBaseFactory
     {
-        private List<Update_history> GetListMethod(string sqlCmd)
+        private List<Update_history> GetListMethod(string sqlCmd, params MySqlParameter[] parameters)
         {
             DBHelper db = new DBHelper();
-            System.Data.DataTable dt = db.MySql(sqlCmd);
+            System.Data.DataTable dt = db.MySql(sqlCmd, parameters);
             if (dt != null)
             {
                 List<Update_history> listObj = new List<Update_history>();
@@ -62,7 +62,7 @@ namespace VS802_Update.Cls
             }
             else
             {
-                devTypeValuetemp = string.Format(" and equip_type={0}", devTypeValue);
+                devTypeValuetemp = " and equip_type=@equip_type";
             }
 
             //搜索编号可以包括"-"或者不包含，都进行编号搜索  本身pin编号搜索时，会自动插入'-'，但做_number搜索sql查询时，该"-"应去掉，否则搜索不到（强制后台做搜索时去掉）
@@ -96,23 +96,21 @@ namespace VS802_Update.Cls
 
             sqlCmd = sqlCmd.Replace("where and", "where");
             Console.WriteLine(sqlCmd);
-            return GetListMethod(sqlCmd);
+            return GetListMethod(sqlCmd, new MySqlParameter("@equip_type", devTypeValue));
         }
 
         public override List<Update_history> GetListByEquip_type(string equip_type)
         {
-            string sqlCmd = "select * from update_history where equip_type={0} ";
+            string sqlCmd = "select * from update_history where equip_type=@equip_type ";
 
-            sqlCmd = string.Format(sqlCmd, equip_type);
-            return this.GetListMethod(sqlCmd);
+            return this.GetListMethod(sqlCmd, new MySqlParameter("@equip_type", equip_type));
         }
 
         public override List<Update_history> GetListByEquip_number(string equip_number)
         {
-            string sqlCmd = "select * from update_history where equip_number={0} ";
+            string sqlCmd = "select * from update_history where equip_number=@equip_number ";
 
-            sqlCmd = string.Format(sqlCmd, equip_number);
-            return this.GetListMethod(sqlCmd);
+            return this.GetListMethod(sqlCmd, new MySqlParameter("@equip_number", equip_number));
         }
 
         public override bool Del_exceed_5000_records()//删除超过5000条目记录的数据
@@ -127,7 +125,7 @@ namespace VS802_Update.Cls
                 string del_sqlCmd = "delete from update_history where time<'" + listObj[4999].time + "'";
 
                 DBHelper db = new DBHelper();
-                db.operateMySql(del_sqlCmd);
+                return db.operateMySql(del_sqlCmd);
             }
 
             return true;
