@@ -442,14 +442,16 @@ namespace VS802_Update
             LogWrite.Add_log_upgrade(desc.ToString());
         }
         /// <summary>
-        /// The mutex guards the queue against the removal in device_update. The event is set after
-        /// the add, so the loop finds the message when it wakes.
+        /// The mutex guards the queue against the removal in device_update, and the event against
+        /// destroy. The event is set after the add, so the loop finds the message when it wakes; a
+        /// message after destroy is queued and never handled.
         /// </summary>
         public void send_msg(DEVICE_TASK_MSG msg)
         {
             mutex_Device_Task_Queue.WaitOne();
             Device_Task_Queue.Add(msg);
-            autoreset.Set();
+            if (autoreset != null)
+                autoreset.Set();
             mutex_Device_Task_Queue.ReleaseMutex();
         }
 
@@ -586,12 +588,14 @@ namespace VS802_Update
         {
             update_finish = true;
 
+            mutex_Device_Task_Queue.WaitOne();
             if (autoreset != null)
             {
                 autoreset.Set();
                 autoreset.Dispose();
                 autoreset = null;
             }
+            mutex_Device_Task_Queue.ReleaseMutex();
         }
         public void set_task_stat(DEVICE_TASK_STATE stat)
         {
@@ -673,6 +677,12 @@ namespace VS802_Update
                                 set_task_stat(DEVICE_TASK_STATE.STA_UPDATING_STEP1);
                                 string str = null;
                                 toggle_file_transfer(ref str);
+                                // A package with no file to send goes straight to the end request.
+                                if (file_info_list1.Count == 0 && file_info_list2.Count == 0)
+                                {
+                                    set_task_stat(DEVICE_TASK_STATE.STA_WAIT_END_REPLY);
+                                    Send_Update_End_Ask();
+                                }
                                 LogWrite.Add_log_unusual(revmsg.dest_ip + "收到升级开始应答0185，执行toggle_file_transfer（）");
                                 if (str != null)
                                 {
@@ -856,10 +866,11 @@ namespace VS802_Update
                                 }
                                 destroy();
                                 break;
-                            // task_result is not set to error here. The reported result comes from
-                            // the end reply or its timeout.
+                            // Nothing was sent, so the end request carries an error, and the end
+                            // reply or its timeout can only keep it.
                             case DEVICE_TASK_STATE.STA_WAIT_START_REPLY:
                                 udp_connect.remove_pack(devic_desc.dest_ip, Build_Pack_Magic("UpdateStartAsk"));
+                                task_result = Protocol.UPDATE_FLAG.UPDATE_FLAG_ERRO;
                                 set_task_stat(DEVICE_TASK_STATE.STA_WAIT_END_REPLY);
                                 Send_Update_End_Ask();
                                 break;
@@ -874,12 +885,14 @@ namespace VS802_Update
                                 }
                                 destroy();
                                 break;
-                            // Running FileTasks are destroyed first. The end request is then sent
-                            // from FileTask_Finish_CallBack once file_task_list is empty in
+                            // Not every file was sent, so the end request carries an error. Running
+                            // FileTasks are destroyed first. The end request is then sent from
+                            // FileTask_Finish_CallBack once file_task_list is empty in
                             // STA_UPDATE_EXIT. With no task running, it goes out at once.
                             case DEVICE_TASK_STATE.STA_UPDATING_STEP1:
                             case DEVICE_TASK_STATE.STA_UPDATING_STEP2:
                                 {
+                                    task_result = Protocol.UPDATE_FLAG.UPDATE_FLAG_ERRO;
                                     if (file_task_list.Count > 0)
                                     {
                                         set_task_stat(DEVICE_TASK_STATE.STA_UPDATE_EXIT);
@@ -955,7 +968,7 @@ namespace VS802_Update
                         file_info.stat = FILE_TASK_STATE.STA_FINISHED;
                         file_info.result = true;
 
-                        file_task_list.Remove(file_task);
+                        lock (file_task_lock) file_task_list.Remove(file_task);
 
                         if (print_enable) LogWrite.Add_log_unusual(task_desc.dest_ip + "文件信息" + file_info.ToString());
 
@@ -972,7 +985,7 @@ namespace VS802_Update
                             file_info.stat = FILE_TASK_STATE.STA_FINISHED;
                             file_info.result = false;
 
-                            file_task_list.Remove(file_task);
+                            lock (file_task_lock) file_task_list.Remove(file_task);
                             task_result = Protocol.UPDATE_FLAG.UPDATE_FLAG_ERRO;
 
                             // Outside STA_UPDATE_EXIT, a final failure posts a destroy message,
@@ -991,7 +1004,7 @@ namespace VS802_Update
                             // fid.
                             file_info.stat = FILE_TASK_STATE.STA_IDEL;
                             file_info.result = false;
-                            file_task_list.Remove(file_task);
+                            lock (file_task_lock) file_task_list.Remove(file_task);
                         }
                         
                     }
@@ -1015,12 +1028,18 @@ namespace VS802_Update
                         if (get_task_stat() == DEVICE_TASK_STATE.STA_UPDATING_STEP1)
                         {
                             // Once every loader file is finished, step 2 begins and up to task_max
-                            // files start at once.
+                            // files start at once; with no other file the end request goes out.
                             if (get_unfinish_file_count(file_info_list1) == 0)
                             {
                                 set_task_stat(DEVICE_TASK_STATE.STA_UPDATING_STEP2);
                                 string str = null;
-                                toggle_file_transfer(ref str);
+                                if (get_unfinish_file_count(file_info_list2) == 0)
+                                {
+                                    set_task_stat(DEVICE_TASK_STATE.STA_WAIT_END_REPLY);
+                                    Send_Update_End_Ask();
+                                }
+                                else
+                                    toggle_file_transfer(ref str);
                                 if (print_enable) LogWrite.Add_log_unusual(task_desc.dest_ip + "第二部分升级状态时调用，执行toggle_file_transfer（）");
                                 if (str != null)
                                 {
@@ -1370,12 +1389,9 @@ namespace VS802_Update
             {
                 if (item.fid.Length == fid.Length)
                 {
-                    for (int i = 0; i < fid.Length; i++)
+                    if (Equals(item.fid, fid, fid.Length))
                     {
-                        if (item.fid[i] == fid[i])
-                        {
-                            return true;
-                        }
+                        return true;
                     }
                 }
             }
@@ -1383,12 +1399,9 @@ namespace VS802_Update
             {
                 if (item.fid.Length == fid.Length)
                 {
-                    for (int i = 0; i < fid.Length; i++)
+                    if (Equals(item.fid, fid, fid.Length))
                     {
-                        if (item.fid[i] == fid[i])
-                        {
-                            return true;
-                        }
+                        return true;
                     }
                 }
             }

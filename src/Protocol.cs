@@ -656,7 +656,7 @@ namespace VS802_Update
          *返回值：
          *sendBuffer：返回发送封装好的数据包
          *****************************/
-        public static SEND_BUFF Creat_FileEndAsk_Pack(byte[] cid, byte[] fid, FILE_FLAG flag, FILE_CHECK_TYPE check_type, byte[] check_code)
+        public static SEND_BUFF Creat_FileEndAsk_Pack(byte[] cid, byte[] fid, FILE_FLAG flag, FILE_CHECK_TYPE check_type, byte[] check_code, string protocol)
         {
 
             SEND_BUFF sendBuff = new SEND_BUFF();
@@ -667,7 +667,7 @@ namespace VS802_Update
             Array.Copy(cid, 0, sendBuff.buff, 0, 4);
             sendBuff.len += 4;
             //写入功能码
-            sendBuff.buff[sendBuff.len++] =0x04;
+            FUNC_FILE_TRANSFER_Modify_V10(protocol, sendBuff);
             //分类码
             sendBuff.buff[sendBuff.len++] = (byte)FILE_TRANSFER_COMMON.CMD_FILE_END_ASK;
             //预留域长度 

@@ -94,15 +94,15 @@ public class Udp_Connect
 
     private bool recv_flag;
 
-    private static object send_locker = null;
-    private static object server_locker = null;
+    private object send_locker = null;
+    private object server_locker = null;
 
     private System.Timers.Timer timer;
     private int next_timerval;
     private Stopwatch stopwatch;
 
-    private static AutoResetEvent recvEvent;
-    private static AutoResetEvent sendEvent;
+    private AutoResetEvent recvEvent;
+    private AutoResetEvent sendEvent;
 
     private bool open_flag;
 
@@ -287,11 +287,13 @@ public class Udp_Connect
         }
         lock (send_locker)
         {
-            timer.Stop();
-            stopwatch.Stop();
+            // The timer is stopped only for a pack that is found, so one that is not there delays no
+            // pending send.
             index = search_by_pack_id(pack_id);
             if (index != -1)
             {
+                timer.Stop();
+                stopwatch.Stop();
                 Console.WriteLine("set_pack_timemap poor:" + stopwatch.ElapsedMilliseconds + '\n');
                 for (int n = 0; n < send_buff.Count; n++)
                 {
@@ -317,8 +319,6 @@ public class Udp_Connect
                 stopwatch.Start();
                 return true;
             }
-            stopwatch.Start();
-            timer.Start();
             return false;
         }
     }
@@ -332,11 +332,13 @@ public class Udp_Connect
         }
         lock (send_locker)
         {
-            timer.Stop();
-            stopwatch.Stop();
+            // The timer is stopped only for a pack that is found, so one that is not there delays no
+            // pending send.
             index = search_by_magic(dest_ip, magic);
             if (index != -1)
             {
+                timer.Stop();
+                stopwatch.Stop();
                 Console.Write("set_pack_timemap poor:" + stopwatch.ElapsedMilliseconds + '\n');
                 for (int n = 0; n < send_buff.Count; n++)
                 {
@@ -359,8 +361,6 @@ public class Udp_Connect
                 stopwatch.Start();
                 return true;
             }
-            timer.Start();
-            stopwatch.Start();
             return false;
         }
     }
@@ -444,7 +444,7 @@ public class Udp_Connect
             pack.length = len;
             pack.buff = new byte[len];
             Array.Copy(buff, 0, pack.buff, 0, len);
-            pack.pack_id = pack_cumulative++;
+            pack.pack_id = Interlocked.Increment(ref pack_cumulative) - 1;
             // length is taken from the buffer this returns, not from len.
             pack.buff = Protocol.SEND_BUFF_Modify_V10(pack.buff);
             pack.length = pack.buff.Length;
@@ -558,7 +558,7 @@ public class Udp_Connect
         pack.length = len;
         pack.buff = new byte[len];
         Array.Copy(buff, 0, pack.buff, 0, len);
-        pack.pack_id = pack_cumulative++;
+        pack.pack_id = Interlocked.Increment(ref pack_cumulative) - 1;
         pack.buff = Protocol.SEND_BUFF_Modify_V10(pack.buff);
         pack.length = pack.buff.Length;
         // server_locker also guards instant_send_list against the drain in udp_send.
@@ -584,11 +584,19 @@ public class Udp_Connect
                     // queued.
                     for (int n = 0; n < instant_send_list.Count; n++)
                     {
-                        address = IPAddress.Parse(instant_send_list[0].destip);
-                        iep = new IPEndPoint(address, instant_send_list[0].port);
-                        if (server != null)
+                        // A pack that cannot be sent is dropped, and the packs after it still go.
+                        try
                         {
-                            server.Send(instant_send_list[0].buff, instant_send_list[0].length, iep);
+                            address = IPAddress.Parse(instant_send_list[0].destip);
+                            iep = new IPEndPoint(address, instant_send_list[0].port);
+                            if (server != null)
+                            {
+                                server.Send(instant_send_list[0].buff, instant_send_list[0].length, iep);
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            Console.Write("udp send erro！");
                         }
                         instant_send_list.RemoveAt(0);
                     }
@@ -693,11 +701,20 @@ public class Udp_Connect
             {
                 lock (server_locker)
                 {
-                    address = IPAddress.Parse(deal_list[n].destip);
-                    iep = new IPEndPoint(address, deal_list[n].port);
-                    if (server != null)
+                    // A pack that cannot be sent is reported like a sent one, and the other due
+                    // packs still go out.
+                    try
                     {
-                        server.Send(deal_list[n].buff, deal_list[n].length, iep);
+                        address = IPAddress.Parse(deal_list[n].destip);
+                        iep = new IPEndPoint(address, deal_list[n].port);
+                        if (server != null)
+                        {
+                            server.Send(deal_list[n].buff, deal_list[n].length, iep);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        Console.Write("udp send erro！");
                     }
                 }
                 deal_list[n].udp_pack_deal();

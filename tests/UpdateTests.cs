@@ -171,6 +171,67 @@ namespace VS802_Update.Tests
         }
 
         [Fact]
+        public void A_package_of_loader_files_alone_ends_the_upgrade()
+        {
+            byte[] bootloader = Env.Bytes(2000, 6);
+            string error = "";
+            Assert.True(new FileAnalyzeVS802().Analyze_all_files(Env.Package(Env.Entry("bootloader.bin", bootloader)), false, false, 1, ref error));
+            Device device = NewDevice("127.0.0.7", "610102030407", "V1.0");
+            List<DEVICE_INFO> targets = new List<DEVICE_INFO> { Target(device) };
+            using (new Network(Env.SEGMENT_IP, Env.DEVICE_PORT, new List<Device> { device }))
+            {
+                Assert.Equal(new[] { 1, 0, 100 }, Upgrade(targets, new List<int>(), 30));
+            }
+            Assert.Equal(bootloader, device.Files.Single(f => f.Name == "0:bootloader.bin").Data);
+
+            // Without its box the loader is left out, and nothing is left to send.
+            Assert.True(new FileAnalyzeVS802().Analyze_all_files(Env.Package(Env.Entry("bootloader.bin", bootloader)), false, false, 0, ref error));
+            using (new Network(Env.SEGMENT_IP, Env.DEVICE_PORT, new List<Device> { device }))
+            {
+                int[] counts = Upgrade(targets, new List<int>(), 30);
+                Assert.Equal(1, counts[0] + counts[1]);
+            }
+        }
+
+        [Fact]
+        public void File_end_ask_takes_the_device_protocol_form()
+        {
+            byte[] cid = { 1, 2, 3, 4 }, fid = { 5, 6 }, check = new byte[4];
+            Assert.Equal(0x84, Protocol.Creat_FileEndAsk_Pack(cid, fid, Protocol.FILE_FLAG.FILE_FLAG_OK, Protocol.FILE_CHECK_TYPE.TYPE_NONE, check, "V1.0").buff[4]);
+            Assert.Equal(0x04, Protocol.Creat_FileEndAsk_Pack(cid, fid, Protocol.FILE_FLAG.FILE_FLAG_OK, Protocol.FILE_CHECK_TYPE.TYPE_NONE, check, "V0.0").buff[4]);
+        }
+
+        [Fact]
+        public void Udp_connect_goes_on_past_a_bad_pack_and_beside_a_second_instance()
+        {
+            List<string> received = new List<string>();
+            Udp_Connect first = new Udp_Connect("127.0.0.1", 12011);
+            first.udp_recv_delegate = delegate(string ip, byte[] buff, int len) { lock (received) received.Add(System.Text.Encoding.ASCII.GetString(buff, 0, len)); };
+            Thread.Sleep(200);
+            Udp_Connect second = new Udp_Connect("127.0.0.1", 12012);
+            first.start_recv();
+            second.start_recv();
+            try
+            {
+                byte[] data = System.Text.Encoding.ASCII.GetBytes("12345678");
+                List<int> counts = new List<int>();
+                second.creat_udp_pack("no.such.address", 12011, data, data.Length, 2, 0, 300, delegate(int count) { lock (counts) counts.Add(count); }, "bad");
+                second.creat_udp_pack("no.such.address", 12011, data, data.Length);
+                second.creat_udp_pack("127.0.0.1", 12011, data, data.Length);
+                Thread.Sleep(1000);
+                lock (counts)
+                    Assert.Equal(new[] { 1, 2 }, counts);
+                lock (received)
+                    Assert.Equal(new[] { "12345678" }, received);
+            }
+            finally
+            {
+                first.close();
+                second.close();
+            }
+        }
+
+        [Fact]
         public void Refusing_and_silent_devices_end_as_failures()
         {
             FileAnalyzeAndroid analyze = new FileAnalyzeAndroid();
