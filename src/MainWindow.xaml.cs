@@ -1653,7 +1653,7 @@ namespace VS802_Update
             catch (Exception ex)
             {
                 ManagerCenter.CYMessageBox.Show("Get local IP error:" + ex.Message);
-                string[] AddressIPs = new string[1];
+                string[] AddressIPs = new string[0];
                 return AddressIPs;
             }
         }
@@ -1851,7 +1851,7 @@ namespace VS802_Update
                 WMTabControl_sel_item = main_tab.SelectedIndex;
                 if (main_tab.SelectedIndex == 1)
                 {
-                    upgrade_combobox.SelectedIndex = 1;
+                    upgrade_combobox.SelectedIndex = 0;
                     broadcast_checkbox.IsChecked = false;
                     update_device_text.Document.Blocks.Clear();
                     import_file_name.Text = "";
@@ -1910,7 +1910,7 @@ namespace VS802_Update
                         else if (VS802_Update.Cls.Dev.IsDevLever221(his.equip_type))
                         {
                             row["equip_type"] = ResxEdit.Lang.ReadResxBystrCommentOfCN(VS802_Update.Cls.Dev.GetDev_TypeStr(his.equip_type));
-                            row["equip_number"] = his.equip_number.Substring(0, 4) + "-" + his.equip_number.Substring(4, 6) + "-" + his.equip_number.Substring(8, 2);
+                            row["equip_number"] = his.equip_number.Substring(0, 4) + "-" + his.equip_number.Substring(4, 4) + "-" + his.equip_number.Substring(8, 2);
                         }
                         else if (VS802_Update.Cls.Dev.IsDevLever23(his.equip_type))
                         {
