@@ -562,21 +562,21 @@ namespace VS802_Update
 
             Protocol.SEND_BUFF sendbuff = Protocol.Creat_UpdateProtocolAsk_Pack(devic_desc.cid,
                 sdp_info, devic_desc.protocol);
-            udp_connect.creat_udp_pack(devic_desc.dest_ip, (int)devic_desc.dest_port, sendbuff.buff, (int)sendbuff.len,
+            udp_connect.creat_udp_pack(devic_desc.dest_ip, devic_desc.dest_port, sendbuff.buff, sendbuff.len,
                 4, 10, (int)devic_desc.resend_delay, Update_Protocol_Ask_Delegate, Build_Pack_Magic("ProtocolAsk"));
         }
         private void Send_Update_Start_Ask()
         {
             Protocol.SEND_BUFF sendbuff = Protocol.Creat_UpdateStartAsk_Pack(devic_desc.cid, 
                 devic_desc.dest_addr, devic_desc.dev_model, devic_desc.version, devic_desc.protocol);
-            udp_connect.creat_udp_pack(devic_desc.dest_ip, (int)devic_desc.dest_port, sendbuff.buff, (int)sendbuff.len,
+            udp_connect.creat_udp_pack(devic_desc.dest_ip, devic_desc.dest_port, sendbuff.buff, sendbuff.len,
                 4, 10, (int)devic_desc.resend_delay, Update_Start_Ask_Delegate, Build_Pack_Magic("UpdateStartAsk"));
         }
         private void Send_Update_End_Ask()
         {
             Protocol.SEND_BUFF sendbuff = Protocol.Creat_UpdateEndAsk_Pack(devic_desc.cid,
                 devic_desc.dest_addr, devic_desc.dev_model, task_result, devic_desc.version, devic_desc.protocol);
-            udp_connect.creat_udp_pack(devic_desc.dest_ip, (int)devic_desc.dest_port, sendbuff.buff, (int)sendbuff.len,
+            udp_connect.creat_udp_pack(devic_desc.dest_ip, devic_desc.dest_port, sendbuff.buff, sendbuff.len,
                 4, 10, (int)devic_desc.resend_delay, Update_End_Ask_Delegate, Build_Pack_Magic("UpdateEndAsk"));
             LogWrite.Add_log_unusual(devic_desc.dest_ip + "发送升级结束请求, 具体数据");
         }

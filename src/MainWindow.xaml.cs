@@ -498,20 +498,20 @@ namespace VS802_Update
         /// </summary>
         private bool yanzhengRange()
         {
-            if (yanzhengma.Text.ToString().Length == 0)
+            if (yanzhengma.Text.Length == 0)
             {
                 ManagerCenter.CYMessageBox.Show(ResourceCulture.GetString("please_input_verification_code"));
                 return false;
             }
             if (NormalGrid.Visibility == Visibility.Visible)
             {
-                if (text1.Text.ToString().Length == 0 || text2.Text.ToString().Length == 0)
+                if (text1.Text.Length == 0 || text2.Text.Length == 0)
                 {
                     ManagerCenter.CYMessageBox.Show(ResourceCulture.GetString("please_input_building_range"));
                     return false;
                 }
 
-                if (text3.Text.ToString().Length == 0 || text4.Text.ToString().Length == 0)
+                if (text3.Text.Length == 0 || text4.Text.Length == 0)
                 {
                     ManagerCenter.CYMessageBox.Show(ResourceCulture.GetString("please_input_unit_range"));
                     return false;
@@ -797,7 +797,7 @@ namespace VS802_Update
                     ServiceController[] scs = ServiceController.GetServices();
                     for (int ii = 0; ii < scs.Length; ii++)
                     {
-                        if (scs[ii].ServiceName.ToString().Equals("VS802_MySQL"))
+                        if (scs[ii].ServiceName.Equals("VS802_MySQL"))
                         {
                             // ServiceController.Start only requests the start and does not wait
                             // for the Running state, so the database can still be starting when it
@@ -900,10 +900,10 @@ namespace VS802_Update
                 {
                     // The key filters allow only digits, and yanzhengRange has already rejected
                     // empty boxes.
-                    building_min = System.Convert.ToInt32(text1.Text.ToString());
-                    building_max = System.Convert.ToInt32(text2.Text.ToString());
-                    unit_min = System.Convert.ToInt32(text3.Text.ToString());
-                    unit_max = System.Convert.ToInt32(text4.Text.ToString());
+                    building_min = System.Convert.ToInt32(text1.Text);
+                    building_max = System.Convert.ToInt32(text2.Text);
+                    unit_min = System.Convert.ToInt32(text3.Text);
+                    unit_max = System.Convert.ToInt32(text4.Text);
                     search_addr_list = creat_search_addr_list(currentDevType, community_structure_combobox.SelectedIndex,
                         building_min, building_max, unit_min, unit_max);
                 }
@@ -1256,7 +1256,7 @@ namespace VS802_Update
                 {
                     updatepara.UpadateUpgrade_type = upgrade_type_combobox.SelectedIndex;
                     updatepara.Devleixing = GetLeixingMethod();
-                    updatepara.UpadateFilePath = import_file_name.Text.ToString().Trim();
+                    updatepara.UpadateFilePath = import_file_name.Text.Trim();
                     // Version_file is the bare file name chosen in Select_update_file. Removing
                     // "_Update" makes it comparable with the device's software_version in
                     // checkversion. The same value is later written into every
@@ -1286,7 +1286,7 @@ namespace VS802_Update
                 // The rich text box is only a display of the selection made through Select_device.
                 // An empty box is accepted only when broadcasting, because the broadcast list is
                 // rebuilt from the stored search results below.
-                if (ts.Text.ToString().Trim().Length == 0 && !updatepara.BroadcastFlag)
+                if (ts.Text.Trim().Length == 0 && !updatepara.BroadcastFlag)
                 {
                     ManagerCenter.CYMessageBox.Show(ResourceCulture.GetString("please_select_upgrade_equipment"));
                     Console.WriteLine("please_select_upgrade_equipment");
@@ -2279,7 +2279,7 @@ namespace VS802_Update
         /// <param name="e"></param>
         private void Button_Click_3(object sender, RoutedEventArgs e)
         {
-            if (device_numver_textbox.Text.ToString().Length == 0)
+            if (device_numver_textbox.Text.Length == 0)
             {
                 ManagerCenter.CYMessageBox.Show("请输入设备编号！");
                 return;
@@ -2463,8 +2463,8 @@ namespace VS802_Update
                 // Big-endian split. For example, area 300 (0x012C) gives addr[1]=0x01 and
                 // addr[2]=0x2C. The masks keep each byte in 0–255, so only the low 16 bits of the
                 // area number reach the device.
-                temp_device_addr.addr[1] = (Convert.ToByte((short)((i >> 8) & 0xff)));
-                temp_device_addr.addr[2] = (Convert.ToByte((short)((i >> 0) & 0xff)));
+                temp_device_addr.addr[1] = (Convert.ToByte((i >> 8) & 0xff));
+                temp_device_addr.addr[2] = (Convert.ToByte((i >> 0) & 0xff));
                 temp_device_addr.addr[3] = 0xFF;
                 temp_device_addr.addr[4] = 0xFF;
                 temp_device_addr.addr[5] = 0xFF;

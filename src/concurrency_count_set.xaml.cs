@@ -52,7 +52,7 @@ namespace VS802_Update
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            if (send_count.Text.ToString().Trim().Length == 0)
+            if (send_count.Text.Trim().Length == 0)
             {
 
                 ManagerCenter.CYMessageBox.Show(please_input_count);
@@ -60,13 +60,13 @@ namespace VS802_Update
             else
             {
                 int int_send_count;
-                if (!int.TryParse(send_count.Text.ToString(), out int_send_count) || int_send_count < 1 || int_send_count > MainWindow.transfer_limit_devices)//如果输入不合法
+                if (!int.TryParse(send_count.Text, out int_send_count) || int_send_count < 1 || int_send_count > MainWindow.transfer_limit_devices)//如果输入不合法
                 {
                     ManagerCenter.CYMessageBox.Show(out_of_range);
                 }
                 else
                 {
-                    transfer_max_devices = Convert.ToInt32(send_count.Text.ToString().Trim());
+                    transfer_max_devices = Convert.ToInt32(send_count.Text.Trim());
                     language_flag = this.language_combobox.SelectedIndex;
                     this.Close();
                 }
@@ -76,19 +76,19 @@ namespace VS802_Update
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            please_input_count = (string)ResourceCulture.GetString("please_input_count");
-            out_of_range = (string)ResourceCulture.GetString("out_of_range");
-            Title = (string)ResourceCulture.GetString("system_set");
-            this.ok_button.Content = (string)ResourceCulture.GetString("OK");
+            please_input_count = ResourceCulture.GetString("please_input_count");
+            out_of_range = ResourceCulture.GetString("out_of_range");
+            Title = ResourceCulture.GetString("system_set");
+            this.ok_button.Content = ResourceCulture.GetString("OK");
             ComboBoxItem item1 = new ComboBoxItem();
-            item1.Content = (string)ResourceCulture.GetString("language_item1");
+            item1.Content = ResourceCulture.GetString("language_item1");
             this.language_combobox.Items.Add(item1);
             ComboBoxItem item2 = new ComboBoxItem();
-            item2.Content = (string)ResourceCulture.GetString("language_item2");
+            item2.Content = ResourceCulture.GetString("language_item2");
             this.language_combobox.Items.Add(item2);
             this.language_combobox.SelectedIndex = MainWindow.language_flag;
-            this.geshu.Content = (string)ResourceCulture.GetString("concurrency_count");
-            this.language_label.Content = (string)ResourceCulture.GetString("language");
+            this.geshu.Content = ResourceCulture.GetString("concurrency_count");
+            this.language_label.Content = ResourceCulture.GetString("language");
 
 
             send_count.Text = transfer_max_devices.ToString();
