@@ -409,8 +409,7 @@ namespace VS802_Update
         /// </summary>
         private byte[] getFid()
         {
-            byte[] fid = new byte[2];
-            fid = Get_fid();
+            byte[] fid = Get_fid();
 
             while (search_file_fid_exist(fid))
             {
@@ -1292,16 +1291,14 @@ namespace VS802_Update
                     FileInfo t = new FileInfo(fileName);
                     if (t.Attributes.ToString().IndexOf("ReadOnly") != -1)
                         t.Attributes = FileAttributes.Normal;
-                    string name = t.FullName;
-                    file_list.Add(name);
+                    file_list.Add(t.FullName);
                 }
                 else
                 {
                     DirectoryInfo dInfo = new DirectoryInfo(fileName);
                     if (dInfo.GetFiles().Length != 0 || dInfo.GetDirectories().Length != 0)
                     {
-                        List<string> a_file_list = get_all_files(dInfo.FullName);
-                        file_list.AddRange(a_file_list);
+                        file_list.AddRange(get_all_files(dInfo.FullName));
                     }
 
                 } // Directory
@@ -1539,9 +1536,7 @@ namespace VS802_Update
             ushort index;
             
             index = UInt16.Parse(guids[1], System.Globalization.NumberStyles.AllowHexSpecifier);
-            Byte[] Byte_index = BitConverter.GetBytes(index);
-
-            return Byte_index;
+            return BitConverter.GetBytes(index);
         }
 
         /// <summary>
@@ -1552,8 +1547,7 @@ namespace VS802_Update
         /// </summary>
         private string Get_SDP_value(string src_str, string search_str)
         {
-            bool test = src_str.Contains(search_str);
-            if (test)
+            if (src_str.Contains(search_str))
             {
                 string[] sArray = src_str.Split('\n');
                 for (int i = 0; i < sArray.Length; i++)

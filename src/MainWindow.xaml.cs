@@ -227,8 +227,7 @@ namespace VS802_Update
             ResxEdit.Lang.Init();
             LanguageInit();
             ResxEdit.Lang.languageflag = language_flag;
-            WindowBehaviorHelper behaviorofform = new WindowBehaviorHelper(this);
-            behaviorofform.RepairBehavior();
+            new WindowBehaviorHelper(this).RepairBehavior();
             try
             {
                 if (!ManagerCenter.Config.PCUpdateFlag)
@@ -322,7 +321,7 @@ namespace VS802_Update
 
                 // A DefaultIcon value whose index part is not an integer makes int.Parse throw,
                 // and the catch retries with shell32 index 2.
-                uint iconCount = ExtractIconEx(fileName[0], int.Parse(fileName[1]), largeIconBuf, smallIconBuf, 1);
+                ExtractIconEx(fileName[0], int.Parse(fileName[1]), largeIconBuf, smallIconBuf, 1);
 
                 IntPtr handle = new IntPtr(isLarge ? largeIconBuf[0] : smallIconBuf[0]);
                 // Icon.FromHandle does not take ownership of the handle. The caller has to free it
@@ -335,7 +334,7 @@ namespace VS802_Update
                 int[] largeIconBuf = new int[1];
                 int[] smallIconBuf = new int[1];
 
-                uint iconCount = ExtractIconEx(fileName[0], int.Parse(fileName[1]), largeIconBuf, smallIconBuf, 1);
+                ExtractIconEx(fileName[0], int.Parse(fileName[1]), largeIconBuf, smallIconBuf, 1);
 
                 IntPtr handle = new IntPtr(isLarge ? largeIconBuf[0] : smallIconBuf[0]);
                 icon = System.Drawing.Icon.FromHandle(handle);
@@ -858,8 +857,6 @@ namespace VS802_Update
             myprogress.progress1.Maximum = 100;
             myprogress.label.Content = ResourceCulture.GetString("searching_equipment");
             myprogress.quit.Content = ResourceCulture.GetString("cancel");
-            string sercode = yanzhengma.Text;
-            string xinghao_ = xinghao.Text;
             ManagerCenter.Common.SaveXmlConfig("dev_type_index", equip_type_combobox.SelectedIndex.ToString());
             ManagerCenter.Common.SaveXmlConfig("sec_code", yanzhengma.Text);
             ManagerCenter.Common.SaveXmlConfig("dev_model", xinghao.Text);
@@ -869,7 +866,7 @@ namespace VS802_Update
                 Console.WriteLine("creat_search_addr_list erro or empty");
                 return;
             }
-            if (!update_manager.search_device(sercode, xinghao_, search_addr_list, new UpdateManage.Device_Search_Progress_Delegate(Search_Progress_Delegate),
+            if (!update_manager.search_device(yanzhengma.Text, xinghao.Text, search_addr_list, new UpdateManage.Device_Search_Progress_Delegate(Search_Progress_Delegate),
                 new UpdateManage.Device_Search_Finish_Delegate(Search_Finish_Delegate)))
             {
                 Console.WriteLine("search_device erro");
@@ -1368,9 +1365,7 @@ namespace VS802_Update
                 //比对文件
                 if (checkversionenable)
                 {
-                    bool flag = checkversion(updatepara.UpadateUpgrade_type, updatepara.Version_file);
-                    
-                    if (!flag)
+                    if (!checkversion(updatepara.UpadateUpgrade_type, updatepara.Version_file))
                     {
                         Console.WriteLine("checkversion(updatepara.UpadateUpgrade_type, updatepara.Version_file)==false");
                         PrintUpdateError();
@@ -1396,18 +1391,17 @@ namespace VS802_Update
 
                 }
                 update_progress = new Myprogressbar();
-                var myup = update_progress;
-                myup.progress1.Minimum = 0;
-                myup.progress1.Value = 0;
-                myup.progress1.Maximum = 100;
-                myup.label.Content = ResourceCulture.GetString("upgrading_equipment");
+                update_progress.progress1.Minimum = 0;
+                update_progress.progress1.Value = 0;
+                update_progress.progress1.Maximum = 100;
+                update_progress.label.Content = ResourceCulture.GetString("upgrading_equipment");
                 // Close and cancel are disabled, so this modal dialog can only be closed by
                 // Update_Finish_Delegate.
-                myup.clo.IsEnabled = false;
-                myup.Title = "";
-                myup.label.Margin = new System.Windows.Thickness(20, 30, 0, 0);
-                myup.progress1.Margin = new System.Windows.Thickness(20, 80, 0, 0);
-                myup.quit.Visibility = System.Windows.Visibility.Hidden;
+                update_progress.clo.IsEnabled = false;
+                update_progress.Title = "";
+                update_progress.label.Margin = new System.Windows.Thickness(20, 30, 0, 0);
+                update_progress.progress1.Margin = new System.Windows.Thickness(20, 80, 0, 0);
+                update_progress.quit.Visibility = System.Windows.Visibility.Hidden;
                 // ShowDialog blocks the UI handler until the finish callback closes the dialog.
                 update_progress.ShowDialog();
             }
@@ -1628,8 +1622,7 @@ namespace VS802_Update
         {
             try
             {
-                string AddressIP = Dns.GetHostName();
-                IPHostEntry _IPHostEntry = Dns.GetHostEntry(AddressIP);
+                IPHostEntry _IPHostEntry = Dns.GetHostEntry(Dns.GetHostName());
                 int count = 0;
                 for (int i = 0; i < _IPHostEntry.AddressList.Length; i++)
                 {
@@ -1653,8 +1646,7 @@ namespace VS802_Update
             catch (Exception ex)
             {
                 ManagerCenter.CYMessageBox.Show("Get local IP error:" + ex.Message);
-                string[] AddressIPs = new string[0];
-                return AddressIPs;
+                return new string[0];
             }
         }
 
@@ -1923,14 +1915,12 @@ namespace VS802_Update
                         if (his.success.Equals("0"))
                         {
                             row["success"] = ResourceCulture.GetString("upgrade_fail");
-                            byte[] photo_bytes = File.ReadAllBytes(baseDirectory + "Skin/wrong.png");
-                            row["photo"] = photo_bytes;
+                            row["photo"] = File.ReadAllBytes(baseDirectory + "Skin/wrong.png");
                         }
                         else
                         {
                             row["success"] = ResourceCulture.GetString("upgrade_success");
-                            byte[] photo_bytes = File.ReadAllBytes(baseDirectory + "Skin/right.png");
-                            row["photo"] = photo_bytes;
+                            row["photo"] = File.ReadAllBytes(baseDirectory + "Skin/right.png");
                         }
                         temp.Rows.Add(row);
                     }
@@ -2165,8 +2155,7 @@ namespace VS802_Update
         /// </summary>
         private void search_button2_Click(object sender, RoutedEventArgs e)
         {
-            DataTable temp1 = new DataTable();
-            history_datagrid.ItemsSource = temp1.DefaultView;
+            history_datagrid.ItemsSource = new DataTable().DefaultView;
             DEV_TYPE selectedType = (DEV_TYPE)((ComboBoxItem)search_type.SelectedItem).Tag;
             string equiptype = null;
             if (!(selectedType == DEV_TYPE.DEV_ALL))
@@ -2236,14 +2225,12 @@ namespace VS802_Update
                 if (his.success.Equals("0"))
                 {
                     row["success"] = ResourceCulture.GetString("upgrade_fail");
-                    byte[] photo_bytes = File.ReadAllBytes(baseDirectory + "Skin/wrong.png");
-                    row["photo"] = photo_bytes;
+                    row["photo"] = File.ReadAllBytes(baseDirectory + "Skin/wrong.png");
                 }
                 else
                 {
                     row["success"] = ResourceCulture.GetString("upgrade_success");
-                    byte[] photo_bytes = File.ReadAllBytes(baseDirectory + "Skin/right.png");
-                    row["photo"] = photo_bytes;
+                    row["photo"] = File.ReadAllBytes(baseDirectory + "Skin/right.png");
                 }
                 temp.Rows.Add(row);
             }

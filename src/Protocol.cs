@@ -370,7 +370,7 @@ namespace VS802_Update
         public static byte[] Calculate_ciphertext(byte[] s) {
             byte[] key = new byte[8];
 
-            int i = Protocol.Key_Encrypt(s, key);
+            Protocol.Key_Encrypt(s, key);
 
             return key;
         }
