@@ -497,12 +497,12 @@ namespace VS802_Update
             str += devic_desc.dest_ip;
             return str;
         }
-        private void Update_Protocol_Ask_Delegate(int sendtime)
+        private void Update_Protocol_Ask_Delegate(int sendcount)
         {
             // Called by udp_connect with the send count of the protocol request. Only a count of 4
             // posts the timeout, and counts 1 to 3 are ignored. The reply handler removes the
             // packet by the same magic string.
-            switch (sendtime)
+            switch (sendcount)
             {
                 case 1:
                 case 2:
@@ -519,9 +519,9 @@ namespace VS802_Update
             }
         }
 
-        private void Update_Start_Ask_Delegate(int sendtime)
+        private void Update_Start_Ask_Delegate(int sendcount)
         {
-            switch (sendtime)
+            switch (sendcount)
             {
                 case 1:
                 case 2:
@@ -538,9 +538,9 @@ namespace VS802_Update
             }
         }
 
-        private void Update_End_Ask_Delegate(int sendtime)
+        private void Update_End_Ask_Delegate(int sendcount)
         {
-            switch (sendtime)
+            switch (sendcount)
             {
                 case 1:
                 case 2:

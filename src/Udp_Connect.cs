@@ -51,10 +51,7 @@ public class Udp_Connect
         }
     }
 
-    /// <summary>
-    /// The parameter receives the pack's sendcount, not its sendtime.
-    /// </summary>
-    public delegate void Udp_Pack_Delegate(int sendtime);
+    public delegate void Udp_Pack_Delegate(int sendcount);
     public delegate void Udp_Recv_Delegate(string destip, byte[] buff, int len);
 
     #endregion
@@ -414,7 +411,7 @@ public class Udp_Connect
     //创建定时发送包
     public int creat_udp_pack(string destip, int port, byte[] buff, int len, int sendtime, int timemap, int timemap_val, Udp_Pack_Delegate fun, string magic)
     {
-        long poor;
+        long elapsed;
         Udp_Pack pack;
         // timemap may be 0 for an immediate first send, but timemap_val must be positive. Bad
         // arguments return -1, otherwise the new pack_id is returned.
@@ -453,10 +450,10 @@ public class Udp_Connect
                 // Time already spent on the current interval is credited to the existing packs
                 // before the new one joins. For example, 300 ms into a 1000 ms wait, the old pack
                 // keeps 700 ms left.
-                poor = stopwatch.ElapsedMilliseconds;
+                elapsed = stopwatch.ElapsedMilliseconds;
                 for (int n = 0; n < send_buff.Count; n++)
                 {
-                    send_buff[n].timecount += (int)poor;
+                    send_buff[n].timecount += (int)elapsed;
                 }
                 send_buff.Add(pack);
                 next_timerval = get_nextpack();
