@@ -405,18 +405,18 @@ namespace VS802_Update
             //目的地址域
             byte[] dest_buffer;
 
-            string[] strValue1 = Guid.NewGuid().ToString().Split('-');
+            string[] guids = Guid.NewGuid().ToString().Split('-');
 
-            ulong lerrnValue = ulong.Parse(strValue1[3] + strValue1[4], System.Globalization.NumberStyles.AllowHexSpecifier);
+            ulong random_value = ulong.Parse(guids[3] + guids[4], System.Globalization.NumberStyles.AllowHexSpecifier);
 
 
-            dest_buffer = BitConverter.GetBytes(lerrnValue);
+            dest_buffer = BitConverter.GetBytes(random_value);
             Array.Copy(dest_buffer, 0, sendBuff.buff, sendBuff.len, 8);
             sendBuff.len += 8;
 
 
-            byte[] data_1 = UDP_Encrypt(dest_buffer);
-            Array.Copy(data_1, 0, sendBuff.buff, sendBuff.len, 8);
+            byte[] key = UDP_Encrypt(dest_buffer);
+            Array.Copy(key, 0, sendBuff.buff, sendBuff.len, 8);
             sendBuff.len += 8;
 
 
@@ -469,18 +469,18 @@ namespace VS802_Update
             sendBuff.len += 2;
             //目的地址域
             byte[] dest_buffer;
-            string[] strValue1 = Guid.NewGuid().ToString().Split('-');
+            string[] guids = Guid.NewGuid().ToString().Split('-');
 
-            ulong lerrnValue = ulong.Parse(strValue1[3] + strValue1[4], System.Globalization.NumberStyles.AllowHexSpecifier);
+            ulong random_value = ulong.Parse(guids[3] + guids[4], System.Globalization.NumberStyles.AllowHexSpecifier);
 
 
-            dest_buffer = BitConverter.GetBytes(lerrnValue);
+            dest_buffer = BitConverter.GetBytes(random_value);
             Array.Copy(dest_buffer, 0, sendBuff.buff, sendBuff.len, 8);
             sendBuff.len += 8;
 
 
-            byte[] data_1 = UDP_Encrypt(dest_buffer);
-            Array.Copy(data_1, 0, sendBuff.buff, sendBuff.len, 8);
+            byte[] key = UDP_Encrypt(dest_buffer);
+            Array.Copy(key, 0, sendBuff.buff, sendBuff.len, 8);
             sendBuff.len += 8;
 
 
@@ -533,18 +533,18 @@ namespace VS802_Update
             sendBuff.len += 2;
             //目的地址域
             byte[] dest_buffer;
-            string[] strValue1 = Guid.NewGuid().ToString().Split('-');
+            string[] guids = Guid.NewGuid().ToString().Split('-');
 
-            ulong lerrnValue = ulong.Parse(strValue1[3] + strValue1[4], System.Globalization.NumberStyles.AllowHexSpecifier);
+            ulong random_value = ulong.Parse(guids[3] + guids[4], System.Globalization.NumberStyles.AllowHexSpecifier);
 
 
-            dest_buffer = BitConverter.GetBytes(lerrnValue);
+            dest_buffer = BitConverter.GetBytes(random_value);
             Array.Copy(dest_buffer, 0, sendBuff.buff, sendBuff.len, 8);
             sendBuff.len += 8;
 
 
-            byte[] data_1 = UDP_Encrypt(dest_buffer);
-            Array.Copy(data_1, 0, sendBuff.buff, sendBuff.len, 8);
+            byte[] key = UDP_Encrypt(dest_buffer);
+            Array.Copy(key, 0, sendBuff.buff, sendBuff.len, 8);
             sendBuff.len += 8;
 
 
@@ -603,18 +603,18 @@ namespace VS802_Update
 
             //目的地址域
             byte[] dest_buffer;
-            string[] strValue1 = Guid.NewGuid().ToString().Split('-');
+            string[] guids = Guid.NewGuid().ToString().Split('-');
 
-            ulong lerrnValue = ulong.Parse(strValue1[3] + strValue1[4], System.Globalization.NumberStyles.AllowHexSpecifier);
+            ulong random_value = ulong.Parse(guids[3] + guids[4], System.Globalization.NumberStyles.AllowHexSpecifier);
 
 
-            dest_buffer = BitConverter.GetBytes(lerrnValue);
+            dest_buffer = BitConverter.GetBytes(random_value);
             Array.Copy(dest_buffer, 0, sendBuff.buff, sendBuff.len, 8);
             sendBuff.len += 8;
 
 
-            byte[] data_1 = UDP_Encrypt(dest_buffer);
-            Array.Copy(data_1, 0, sendBuff.buff, sendBuff.len, 8);
+            byte[] key = UDP_Encrypt(dest_buffer);
+            Array.Copy(key, 0, sendBuff.buff, sendBuff.len, 8);
             sendBuff.len += 8;
 
 
@@ -675,18 +675,18 @@ namespace VS802_Update
             sendBuff.len += 2;
             //目的地址域
             byte[] dest_buffer;
-            string[] strValue1 = Guid.NewGuid().ToString().Split('-');
+            string[] guids = Guid.NewGuid().ToString().Split('-');
 
-            ulong lerrnValue = ulong.Parse(strValue1[3] + strValue1[4], System.Globalization.NumberStyles.AllowHexSpecifier);
+            ulong random_value = ulong.Parse(guids[3] + guids[4], System.Globalization.NumberStyles.AllowHexSpecifier);
 
 
-            dest_buffer = BitConverter.GetBytes(lerrnValue);
+            dest_buffer = BitConverter.GetBytes(random_value);
             Array.Copy(dest_buffer, 0, sendBuff.buff, sendBuff.len, 8);
             sendBuff.len += 8;
 
 
-            byte[] data_1 = UDP_Encrypt(dest_buffer);
-            Array.Copy(data_1, 0, sendBuff.buff, sendBuff.len, 8);
+            byte[] key = UDP_Encrypt(dest_buffer);
+            Array.Copy(key, 0, sendBuff.buff, sendBuff.len, 8);
             sendBuff.len += 8;
 
             Array.Copy(fid, 0, sendBuff.buff, sendBuff.len, 2);
@@ -797,18 +797,18 @@ namespace VS802_Update
             sendBuff.len += 2;
             //目的地址域
             byte[] dest_buffer;
-            string[] strValue1 = Guid.NewGuid().ToString().Split('-');
+            string[] guids = Guid.NewGuid().ToString().Split('-');
 
-            ulong lerrnValue = ulong.Parse(strValue1[3] + strValue1[4], System.Globalization.NumberStyles.AllowHexSpecifier);
+            ulong random_value = ulong.Parse(guids[3] + guids[4], System.Globalization.NumberStyles.AllowHexSpecifier);
 
 
-            dest_buffer = BitConverter.GetBytes(lerrnValue);
+            dest_buffer = BitConverter.GetBytes(random_value);
             Array.Copy(dest_buffer, 0, sendBuff.buff, sendBuff.len, 8);
             sendBuff.len += 8;
 
 
-            byte[] data_1 = UDP_Encrypt(dest_buffer);
-            Array.Copy(data_1, 0, sendBuff.buff, sendBuff.len, 8);
+            byte[] key = UDP_Encrypt(dest_buffer);
+            Array.Copy(key, 0, sendBuff.buff, sendBuff.len, 8);
             sendBuff.len += 8;
 
             Array.Copy(fid, 0, sendBuff.buff, sendBuff.len, 2);
