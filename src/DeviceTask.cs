@@ -939,7 +939,7 @@ namespace VS802_Update
                     FileTask file_task;
                     // A callback for an fid no longer in file_task_list is logged and ignored, and
                     // no state changes.
-                    if ((file_task = search_file_task_list2(task_desc.fid)) == null)
+                    if ((file_task = search_file_task(task_desc.fid)) == null)
                     {
                         Console.WriteLine("Unknow file task, fid:" + task_desc.fid);
                         LogWrite.Add_log_unusual("FileTask_Finish_CallBack方法遇到Unknow file task, fid:" + task_desc.fid);
@@ -947,9 +947,9 @@ namespace VS802_Update
                     }
                     this.finish_CallBack_count++;
                     FILE_INFO file_info;
-                    if ((file_info = search_file_info_list2(task_desc.fid, file_info_list1)) == null)
+                    if ((file_info = search_file_info(task_desc.fid, file_info_list1)) == null)
                     {
-                        file_info = search_file_info_list2(task_desc.fid, file_info_list2);
+                        file_info = search_file_info(task_desc.fid, file_info_list2);
                     }
                     if (file_info == null)
                     {
@@ -1117,10 +1117,10 @@ namespace VS802_Update
             FileTask.FILE_TASK_DESC task_desc1 = objFTP.task_desc;
             int progress1 = objFTP.progress;
 
-            FILE_INFO file_info = search_file_info_list2(task_desc1.fid, file_info_list1);
+            FILE_INFO file_info = search_file_info(task_desc1.fid, file_info_list1);
             if(file_info==null)
             {
-                file_info = search_file_info_list2(task_desc1.fid, file_info_list2);
+                file_info = search_file_info(task_desc1.fid, file_info_list2);
             }
             if (file_info == null)
             {
@@ -1167,10 +1167,10 @@ namespace VS802_Update
 
         private void Load_FileTask_Progress_CallBack(FileTask.FILE_TASK_DESC task_desc, int progress)
         {
-            FILE_INFO file_info = search_file_info_list2(task_desc.fid, file_info_list1);
+            FILE_INFO file_info = search_file_info(task_desc.fid, file_info_list1);
             if (file_info == null)
             {
-                file_info = search_file_info_list2(task_desc.fid, file_info_list2);
+                file_info = search_file_info(task_desc.fid, file_info_list2);
             }
             if (file_info == null)
             {
@@ -1356,7 +1356,7 @@ namespace VS802_Update
             }
             return -1;
         }
-        public FILE_INFO search_file_info_list2(byte[] fid, List<FILE_INFO> list)
+        public FILE_INFO search_file_info(byte[] fid, List<FILE_INFO> list)
         {
             for (int i = 0; i < list.Count; i++)
             {
@@ -1405,7 +1405,7 @@ namespace VS802_Update
 
             return false;
         }
-        public FileTask search_file_task_list2(byte[] fid)
+        public FileTask search_file_task(byte[] fid)
         {
 
             for (int i = 0; i < file_task_list.Count; i++)

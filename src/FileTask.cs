@@ -152,7 +152,7 @@ namespace VS802_Update
 
         private string Build_Pack_Magic()
         {
-            return "FileStartAsk" + MainWindow.ToHexString2(task_desc.fid, 0, 2) + task_desc.dest_ip;
+            return "FileStartAsk" + MainWindow.ToHexString(task_desc.fid, 0, 2) + task_desc.dest_ip;
         }
     }
 }

@@ -1717,7 +1717,7 @@ namespace VS802_Update
                 update_device_text.Document.Blocks.Clear();
                 for (Int32 i = 0; i < dev_info_list.Count; i++)
                 {
-                    update_device_text.AppendText(ToHexString2(dev_info_list[i].dest_addr, 1, 5));
+                    update_device_text.AppendText(ToHexString(dev_info_list[i].dest_addr, 1, 5));
                     if (i < dev_info_list.Count - 1)
                     {
                         update_device_text.AppendText(",");

@@ -17,7 +17,7 @@ namespace VS802_Update
         /// With offset 1 and length 5 it skips the type byte of a 6-byte device address and yields
         /// the 10-digit device number.
         /// </summary>
-        public static string ToHexString2(byte[] bytes, int offset, int len)
+        public static string ToHexString(byte[] bytes, int offset, int len)
         {
             string hexString = string.Empty;
             if (bytes != null)

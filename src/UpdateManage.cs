@@ -182,7 +182,7 @@ namespace VS802_Update
             foreach (DEVICE_BASE_INFO info in list)
             {
                 Console.WriteLine(string.Format("{0} {1} model={2} hardware={3} software={4} mcu={5} mac={6} protocol={7}",
-                    MainWindow.ToHexString2(info.dest_addr, 0, 6), info.dest_ip, info.dev_model, info.hardware_version,
+                    MainWindow.ToHexString(info.dest_addr, 0, 6), info.dest_ip, info.dev_model, info.hardware_version,
                     info.software_version, info.mcu_version, info.mac, info.protocol));
             }
         }
@@ -336,7 +336,7 @@ namespace VS802_Update
                         DeviceTask device_task = get_device_task(destip);
                         if (device_task == null || pack.Length < fid_offset + 2)
                             return;
-                        FileTask file_task = device_task.search_file_task_list2(new byte[] { pack[fid_offset], pack[fid_offset + 1] });
+                        FileTask file_task = device_task.search_file_task(new byte[] { pack[fid_offset], pack[fid_offset + 1] });
                         if (file_task != null)
                             file_task.recv_pack(pack);
                         break;

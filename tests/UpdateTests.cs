@@ -101,7 +101,7 @@ namespace VS802_Update.Tests
             {
                 DEVICE_BASE_INFO old = Search("1234", Addresses(0x61, 1, 2, 2)).Single();
                 Assert.Equal(new[] { "127.0.0.2", "610102030401", "IS-2", "H1.0", "IS_V1_2", "M1.0", "02:01:02:03:04:01", "", "1234" },
-                    new[] { old.dest_ip, MainWindow.ToHexString2(old.dest_addr, 0, 6), old.dev_model, old.hardware_version,
+                    new[] { old.dest_ip, MainWindow.ToHexString(old.dest_addr, 0, 6), old.dev_model, old.hardware_version,
                         old.software_version, old.mcu_version, old.mac, old.protocol, old.sec_code });
 
                 List<DEVICE_BASE_INFO> both = Search("1234", Addresses(0x61, 1, 2, 3));

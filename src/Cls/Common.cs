@@ -25,7 +25,7 @@ namespace VS802_Update.Cls
             foreach (DEVICE_INFO device in dev_info_list)
             {
                 Console.WriteLine(string.Format("UpdateResult:{0},{1},{2}", device.dest_addr[0].ToString("X2"),
-                    MainWindow.ToHexString2(device.dest_addr, 1, 5), device.result ? 1 : 0));
+                    MainWindow.ToHexString(device.dest_addr, 1, 5), device.result ? 1 : 0));
             }
         }
     }

@@ -39,7 +39,7 @@ namespace VS802_Update.Cls
         {
             string sqlCmd = "insert ignore into equipment ( equip_type,equip_number,equip_xinghao,hardware_version,software_version,MCU_version,IP,MAC,comments,sec_code,protocol) values ('"
                             + dev_info.dest_addr[0].ToString("X2") + "','"
-                            + MainWindow.ToHexString2(dev_info.dest_addr, 1, 5) + "','"
+                            + MainWindow.ToHexString(dev_info.dest_addr, 1, 5) + "','"
                             + MySqlHelper.EscapeString(dev_info.dev_model.Trim()) + "','"
                             + EscapeValue(dev_info.hardware_version) + "','"
                             + EscapeValue(dev_info.software_version) + "','"

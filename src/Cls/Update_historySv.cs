@@ -135,7 +135,7 @@ namespace VS802_Update.Cls
         {
             string sqlCmd = "insert ignore into update_history (equip_type,equip_number,time,success) values ('{0}','{1}','{2}','{3}')";
             sqlCmd = string.Format(sqlCmd, dev_info.dest_addr[0].ToString("X2"),
-                                           MainWindow.ToHexString2(dev_info.dest_addr, 1, 5),
+                                           MainWindow.ToHexString(dev_info.dest_addr, 1, 5),
                                            DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                                            dev_info.result ? 1 : 0);
             DBHelper db = new DBHelper();

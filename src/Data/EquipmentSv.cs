@@ -51,7 +51,7 @@ namespace Data
             {
                 List<string[]> rows = TextTable.Read(FILE_NAME);
                 string equip_type = dev_info.dest_addr[0].ToString("X2");
-                string equip_number = MainWindow.ToHexString2(dev_info.dest_addr, 1, 5);
+                string equip_number = MainWindow.ToHexString(dev_info.dest_addr, 1, 5);
                 if (rows.Any(row => row[1] == equip_type && row[2] == equip_number))
                     return;
                 TextTable.AddRow(rows, equip_type, equip_number, dev_info.dev_model.Trim(),

@@ -71,7 +71,7 @@ namespace Data
             lock (file_lock)
             {
                 List<string[]> rows = TextTable.Read(FILE_NAME);
-                TextTable.AddRow(rows, dev_info.dest_addr[0].ToString("X2"), MainWindow.ToHexString2(dev_info.dest_addr, 1, 5),
+                TextTable.AddRow(rows, dev_info.dest_addr[0].ToString("X2"), MainWindow.ToHexString(dev_info.dest_addr, 1, 5),
                     "", "", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), dev_info.result ? "1" : "0");
                 TextTable.Write(FILE_NAME, rows);
             }
