@@ -2472,7 +2472,10 @@ namespace VS802_Update
             int dev_type = Int32.Parse(equips[0].equip_type, System.Globalization.NumberStyles.HexNumber);
 
             List<UpdateManage.DEVICE_ADDR> search_addr_list = new List<UpdateManage.DEVICE_ADDR>();
-            if ((dev_type == 0x12) || (dev_type == 0x13) || (dev_type == 0x16) || (dev_type == 0x14))
+            if ((dev_type == (int)DEV_TYPE.DEV_GUARD) ||
+                (dev_type == (int)DEV_TYPE.DEV_PERIMETERGATE) ||
+                (dev_type == (int)DEV_TYPE.DEV_POWER) ||
+                (dev_type == (int)DEV_TYPE.DEV_CARD))
             {
                 foreach (Equipment equip in equips)
                 {
