@@ -1114,25 +1114,25 @@ namespace VS802_Update
         private void deal_FileTask_Progress_CallBack(object obj)
         {
             ObjectFileTask_Progress objFTP = obj as ObjectFileTask_Progress;
-            FileTask.FILE_TASK_DESC task_desc1 = objFTP.task_desc;
-            int progress1 = objFTP.progress;
+            FileTask.FILE_TASK_DESC task_desc = objFTP.task_desc;
+            int progress = objFTP.progress;
 
-            FILE_INFO file_info = search_file_info(task_desc1.fid, file_info_list1);
+            FILE_INFO file_info = search_file_info(task_desc.fid, file_info_list1);
             if(file_info==null)
             {
-                file_info = search_file_info(task_desc1.fid, file_info_list2);
+                file_info = search_file_info(task_desc.fid, file_info_list2);
             }
             if (file_info == null)
             {
-                Console.WriteLine("Unknow device info, fid: " + ByteToString(task_desc1.fid, 2));
+                Console.WriteLine("Unknow device info, fid: " + ByteToString(task_desc.fid, 2));
                 return;
             }
             // Clamped so one file never counts for more than its full share of the device total.
-            if(progress1> 100)
+            if(progress> 100)
             {
-                progress1 = 100;
+                progress = 100;
             }
-            file_info.progress = progress1;
+            file_info.progress = progress;
 
             if (device_progress_callback != null)
             {
@@ -1533,10 +1533,10 @@ namespace VS802_Update
         public Byte[] Get_fid() 
         {
             string[] guids = Guid.NewGuid().ToString().Split('-');
-            ushort index;
+            ushort random_value;
             
-            index = UInt16.Parse(guids[1], System.Globalization.NumberStyles.AllowHexSpecifier);
-            return BitConverter.GetBytes(index);
+            random_value = UInt16.Parse(guids[1], System.Globalization.NumberStyles.AllowHexSpecifier);
+            return BitConverter.GetBytes(random_value);
         }
 
         /// <summary>

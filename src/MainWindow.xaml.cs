@@ -820,10 +820,10 @@ namespace VS802_Update
                 }
                 catch (Exception ex)
                 {
-                    string Str_extension2 = "private void window_Loaded(object sender, RoutedEventArgs e) 异常:" +
+                    string message = "private void window_Loaded(object sender, RoutedEventArgs e) 异常:" +
                         ex.Message + ex.ToString();
-                    ManagerCenter.IO.LogWrite.Add_log_upgrade(Str_extension2);
-                    Console.WriteLine(Str_extension2);
+                    ManagerCenter.IO.LogWrite.Add_log_upgrade(message);
+                    Console.WriteLine(message);
                     PrintUpdateError();
                 }
             }
@@ -1300,11 +1300,11 @@ namespace VS802_Update
                 if (updatepara.UpadateUpgrade_type!=2)
                 {
                     FileAnalyzeVS802 fileanalyze = new FileAnalyzeVS802();
-                    string eTemp = string.Empty;
+                    string error = string.Empty;
                     if (!fileanalyze.Analyze_all_files(updatepara.UpadateFilePath,
                         updatepara.BootloaderFlag,
                         updatepara.RecoveryFlag,
-                        updatepara.UpadateUpgrade_type, ref eTemp))
+                        updatepara.UpadateUpgrade_type, ref error))
                     {
                         // These exact texts are compared against the message returned by
                         // FileAnalyzeVS802. When one matches, it is sent through the resource
@@ -1312,16 +1312,16 @@ namespace VS802_Update
                         // stay identical to the analyser's messages.
                         string compare_str1 = "解析错误！";
                         string compare_str2 = "解析文件失败！";
-                        if (string.Equals(eTemp, compare_str1) || string.Equals(eTemp, compare_str2))
+                        if (string.Equals(error, compare_str1) || string.Equals(error, compare_str2))
                         {
-                            ManagerCenter.CYMessageBox.Show(ResxEdit.Lang.ReadResxBystrCommentOfCN(eTemp));
+                            ManagerCenter.CYMessageBox.Show(ResxEdit.Lang.ReadResxBystrCommentOfCN(error));
                         }
                         else
                         {
-                            ManagerCenter.CYMessageBox.Show(eTemp);
+                            ManagerCenter.CYMessageBox.Show(error);
 
                         }
-                        Console.WriteLine(eTemp);
+                        Console.WriteLine(error);
                         PrintUpdateError();
                         return;
                     }
@@ -1446,35 +1446,35 @@ namespace VS802_Update
         {
             if (upgrade_type!=2)//非安卓文件
             {
-                string sourceb = fileshortname;
-                int nn;
+                string file_model = fileshortname;
+                int index;
                 try
                 {
                     // Drops the last two "_"-separated parts. For example, "AB_CD_V1_2.bin"
                     // becomes "AB_CD". If the name has fewer than two underscores, Substring(0,
                     // -1) throws, and the whole file name is compared instead.
-                    nn = sourceb.LastIndexOf("_", sourceb.Length - 1);
-                    sourceb = sourceb.Substring(0, nn);
-                    nn = sourceb.LastIndexOf("_", sourceb.Length - 1);
-                    sourceb = sourceb.Substring(0, nn);
+                    index = file_model.LastIndexOf("_", file_model.Length - 1);
+                    file_model = file_model.Substring(0, index);
+                    index = file_model.LastIndexOf("_", file_model.Length - 1);
+                    file_model = file_model.Substring(0, index);
                 }
                 catch (Exception)
                 {
-                    sourceb = fileshortname;
+                    file_model = fileshortname;
                 }
                 for (int i = 0; i < dev_info_list.Count; i++)
                 {
                     try
                     {
-                        string source = dev_info_list[i].software_version;
+                        string device_model = dev_info_list[i].software_version;
                         // The device's software_version is cut the same way, so the two strings
                         // line up. A null version throws NullReferenceException, which this catch
                         // does not handle. It reaches the caller's catch and aborts the upgrade.
-                        nn = source.LastIndexOf("_", source.Length - 1);
-                        source = source.Substring(0, nn);
-                        nn = source.LastIndexOf("_", source.Length - 1);
-                        source = source.Substring(0, nn);
-                        if (string.Equals(sourceb, source))
+                        index = device_model.LastIndexOf("_", device_model.Length - 1);
+                        device_model = device_model.Substring(0, index);
+                        index = device_model.LastIndexOf("_", device_model.Length - 1);
+                        device_model = device_model.Substring(0, index);
+                        if (string.Equals(file_model, device_model))
                         {
                             continue;
                         }
